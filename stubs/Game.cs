@@ -34,7 +34,7 @@ namespace GameNetcodeStuff
     }
 }
 
-public enum LevelWeatherType { None = -1, Rainy = 1, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None, Rainy, Stormy, Foggy, Flooded, Eclipsed }
 
 public class EndOfGameStats
 {

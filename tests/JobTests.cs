@@ -376,10 +376,12 @@ namespace AtmosphericOverhaul.Tests
             Assert.Equal(0, Round.Shown("ExpAsh_"));
             Assert.Equal(40f, r.outdoorFog.meanFreePath.value);
 
-            r.Run(0.5f, 1);
+            r.Run(0.5f);
+            Assert.Equal(18, Round.Shown("Firefly3D_"));
             r.level.PlanetName = r.level.sceneName = "41 Experimentation";
             r.roundManager.FinishGeneratingNewLevelClientRpc();
             Assert.Equal(0, Round.Shown("Firefly3D_"));
+            Assert.Equal(40f, r.outdoorFog.meanFreePath.value);
             r.Run(0.5f, 1);
             Assert.Equal(24, Round.Shown("DesertDust3D_"));
             Assert.Equal(0, Round.Shown("Firefly3D_"));
