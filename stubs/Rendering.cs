@@ -30,7 +30,7 @@ namespace UnityEngine.Rendering
 
     public class VolumeProfile : ScriptableObject
     {
-        public readonly List<VolumeComponent> components = new List<VolumeComponent>();
+        private readonly List<VolumeComponent> components = new List<VolumeComponent>();
 
         // Makes the component with every parameter's override state set to overrides.
         public T Add<T>(bool overrides = false) where T : VolumeComponent, new()

@@ -9,7 +9,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point, normal;
-        public float distance;
         public Collider collider;
     }
 
@@ -48,7 +47,7 @@ namespace UnityEngine
                 best = tNear; any = true;
                 float[] n = new float[3];
                 n[axis] = dir[axis] > 0f ? -1f : 1f;
-                hitInfo = new RaycastHit { point = origin + d * tNear, normal = new Vector3(n[0], n[1], n[2]), distance = tNear, collider = box };
+                hitInfo = new RaycastHit { point = origin + d * tNear, normal = new Vector3(n[0], n[1], n[2]), collider = box };
             }
             return any;
         }

@@ -34,8 +34,11 @@ namespace AtmosphericOverhaul.Tests
             return r;
         }
 
-        public static T Post<T>(string volume) where T : UnityEngine.Rendering.VolumeComponent =>
-            Round.Find<UnityEngine.Rendering.Volume>(volume).sharedProfile.components.OfType<T>().First();
+        public static T Post<T>(string volume) where T : UnityEngine.Rendering.VolumeComponent
+        {
+            Round.Find<UnityEngine.Rendering.Volume>(volume).sharedProfile.TryGet(out T component);
+            return component;
+        }
 
         public static void Near(float expected, float actual, float tolerance = 0.01f) => Assert.InRange(actual, expected - tolerance, expected + tolerance);
     }
