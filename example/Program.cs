@@ -20,8 +20,9 @@ namespace AtmosphericOverhaul.Example
                 Console.Error.WriteLine("  WEATHER is one of " + string.Join(", ", Enum.GetNames(typeof(LevelWeatherType))));
                 return 2;
             }
-            UnityEngine.Random.InitState(args.Length > 4 ? int.Parse(args[4]) : 1);
-            var round = Round.Build(args[0], Enum.Parse<LevelWeatherType>(args[1]), args.Length > 2 ? args[2] : "SaveFile1", args.Length > 3 ? int.Parse(args[3]) : 0, args.Length > 4 ? int.Parse(args[4]) : 1);
+            int seed = args.Length > 4 ? int.Parse(args[4]) : 1;
+            UnityEngine.Random.InitState(seed);
+            var round = Round.Build(args[0], Enum.Parse<LevelWeatherType>(args[1]), args.Length > 2 ? args[2] : "SaveFile1", args.Length > 3 ? int.Parse(args[3]) : 0, seed);
             Round.LoadPlugin();
             round.Start();
 
@@ -36,7 +37,8 @@ namespace AtmosphericOverhaul.Example
                 var postFx = Round.Find<Volume>("Bradano_PostFX");
                 postFx.sharedProfile.TryGet(out Exposure exposure);
                 var moon = Round.Find<Renderer>("Bradano_NightMoon")?.sharedMaterial.GetTexture("_UnlitColorMap") as Texture2D;
-                float lit = moon == null ? 0f : 100f * Enumerable.Range(0, moon.width * moon.height).Count(i => moon.GetPixel(i % moon.width, i / moon.width).a > 0.5f) / (moon.width * moon.height * Mathf.PI * 0.22f * 0.22f);
+                // The disc covers π × 0.22² of the texture.
+                float lit = moon == null ? 0f : 100f * Round.LitPixels(moon) / (moon.width * moon.height * Mathf.PI * 0.22f * 0.22f);
                 Console.WriteLine($"{round.timeOfDay.normalizedTimeOfDay,5:F2} {postFx.weight,6:F2} {exposure.compensation.value,8:F2} {round.sun.intensity,6:F2} {Round.Shown("Bradano_SunHalo"),5} {Round.Shown("Bradano_NightMoon"),5} {lit,5:F0} {AtmosphereAndFX.isFullMoon,5} {Round.Shown("AuroraCustomBand_"),6} {Round.Shown("Firefly3D_"),5} {Round.Shown("DesertDust3D_"),5} {Round.Shown("ExpAsh_"),6}");
             }
             return 0;

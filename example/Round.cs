@@ -96,6 +96,9 @@ namespace AtmosphericOverhaul.Example
         /// <summary>How many active objects carry a renderer whose name starts with prefix.</summary>
         public static int Shown(string prefix) => Object.FindObjectsOfType<Renderer>().Count(x => x.gameObject.name.StartsWith(prefix));
 
+        /// <summary>How many pixels of a texture are more than half opaque.</summary>
+        public static int LitPixels(Texture2D t) => Enumerable.Range(0, t.width * t.height).Count(i => t.GetPixel(i % t.width, i / t.width).a > 0.5f);
+
         public static T Find<T>(string name) where T : Component => Object.FindObjectsOfType<T>().FirstOrDefault(x => x.gameObject.name == name);
     }
 }

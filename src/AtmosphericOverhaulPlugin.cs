@@ -21,9 +21,9 @@ namespace AtmosphericOverhaul
                 foreach (MethodInfo method in AccessTools.GetDeclaredMethods(type))
                 {
                     bool isPrefix = method.IsDefined(typeof(HarmonyPrefix));
+                    var patch = new HarmonyMethod(method);
                     foreach (HarmonyPatch target in method.GetCustomAttributes<HarmonyPatch>())
                     {
-                        var patch = new HarmonyMethod(method);
                         harmony.Patch(AccessTools.Method(target.info.declaringType, target.info.methodName), isPrefix ? patch : null, isPrefix ? null : patch);
                     }
                 }

@@ -1,6 +1,5 @@
 // Stand-in for the mod loader (BepInEx): the plug-in attribute and base class, and the loader's part of the start.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -24,17 +23,15 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         // Loads the plug-in assembly and makes each [BepInPlugin] class a component of a kept object, which runs its Awake.
-        public static List<BaseUnityPlugin> LoadPlugins(string assemblyPath)
+        public static void LoadPlugins(string assemblyPath)
         {
-            var plugins = new List<BaseUnityPlugin>();
             foreach (Type type in Assembly.LoadFrom(assemblyPath).GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.IsDefined(typeof(BepInPlugin))))
             {
                 var host = new GameObject(type.FullName);
                 UnityEngine.Object.DontDestroyOnLoad(host);
                 var add = typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(type);
-                plugins.Add((BaseUnityPlugin)add.Invoke(host, null));
+                add.Invoke(host, null);
             }
-            return plugins;
         }
     }
 }

@@ -11,8 +11,6 @@ namespace AtmosphericOverhaul.Tests
     /// <summary>The rules the jobs rest on: moon phase, planet classes, weather gates, fog, embers, eyes and mimics.</summary>
     public class RuleTests
     {
-        private static int LitPixels(Texture2D t) => Enumerable.Range(0, t.width * t.height).Count(i => t.GetPixel(i % t.width, i / t.width).a > 0.5f);
-
         [Fact]
         public void MoonPhase_WalksTheTenDayCycle()
         {
@@ -23,7 +21,7 @@ namespace AtmosphericOverhaul.Tests
             for (int d = 0; d < 10; d++)
             {
                 r.startOfRound.gameStats.daysSpent = d; r.startOfRound.Start();
-                lit.Add(LitPixels((Texture2D)moon.GetTexture("_UnlitColorMap")));
+                lit.Add(Round.LitPixels((Texture2D)moon.GetTexture("_UnlitColorMap")));
                 if (AtmosphereAndFX.isFullMoon) { Assert.Equal(-1, full); full = d; }
             }
             Assert.NotEqual(-1, full);
