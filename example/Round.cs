@@ -51,7 +51,10 @@ namespace AtmosphericOverhaul.Example
             r.player.thisController = r.player.gameObject.AddComponent<CharacterController>();
             r.player.gameplayCamera = Make<Camera>("PlayerCamera", Vector3.zero);
             r.player.gameplayCamera.transform.SetParent(r.player.transform, false); r.player.gameplayCamera.transform.position += Vector3.up * 1.7f;
-            r.startOfRound.allPlayerScripts = new[] { r.player };
+            // The host also owns the player slots nobody has claimed; they wait below the map with their own cameras.
+            var unclaimed = Make<PlayerControllerB>("UnclaimedPlayer", new Vector3(0f, -500f, 0f));
+            unclaimed.IsOwner = true; unclaimed.gameplayCamera = Make<Camera>("UnclaimedCamera", unclaimed.transform.position);
+            r.startOfRound.allPlayerScripts = new[] { r.player, unclaimed };
             var network = Make<GameNetworkManager>("GameNetworkManager", Vector3.zero);
             network.localPlayerController = r.player; network.currentSaveFileName = saveFile;
 
@@ -86,11 +89,13 @@ namespace AtmosphericOverhaul.Example
             roundManager.FinishGeneratingNewLevelClientRpc();
         }
 
-        /// <summary>One frame: time advances, then the player's Update and LateUpdate and the HUD's Update run.</summary>
+        /// <summary>One frame: time advances, then every player's Update, the HUD's Update and every player's LateUpdate run.</summary>
         public void Frame(float deltaTime = 0.05f)
         {
             Time.deltaTime = deltaTime; Time.time += deltaTime;
-            player.Update(); hud.Update(); player.LateUpdate();
+            foreach (var p in startOfRound.allPlayerScripts) p.Update();
+            hud.Update();
+            foreach (var p in startOfRound.allPlayerScripts) p.LateUpdate();
         }
 
         /// <summary>How many active objects carry a renderer whose name starts with prefix.</summary>

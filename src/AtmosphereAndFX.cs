@@ -452,9 +452,9 @@ namespace AtmosphericOverhaul
         [HarmonyPostfix]
         private static void OnLateUpdate(PlayerControllerB __instance)
         {
-            // LateUpdate runs on every player object, and only the local player's drives the
-            // effects.
-            if (!__instance.IsOwner) return;
+            // LateUpdate runs on every player object, and the host also owns the unclaimed ones,
+            // so only the local player's drives the effects.
+            if (!__instance.IsOwner || __instance != GameNetworkManager.Instance?.localPlayerController) return;
             SetupOnce();
             string sceneName = SceneManager.GetActiveScene().name;
             bool onProp = StartOfRound.Instance != null && !sceneName.Contains("Init") && !sceneName.Contains("MainMenu");

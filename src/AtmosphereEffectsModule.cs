@@ -336,9 +336,9 @@ namespace AtmosphericOverhaul
         [HarmonyPatch(typeof(PlayerControllerB), "LateUpdate"), HarmonyPostfix]
         private static void OnLateUpdate(PlayerControllerB __instance)
         {
-            // LateUpdate runs on every player object. Only the locally owned one drives the
-            // effects.
-            if (!__instance.IsOwner) return;
+            // LateUpdate runs on every player object, and the host also owns the unclaimed ones.
+            // Only the local player's drives the effects.
+            if (!__instance.IsOwner || __instance != GameNetworkManager.Instance?.localPlayerController) return;
             Scene activeScene = SceneManager.GetActiveScene(); string sName = activeScene.name;
             // On menu scenes, or with no camera, all effect roots are hidden.
             if (StartOfRound.Instance == null || sName.Contains("Init") || sName.Contains("MainMenu") || __instance.gameplayCamera == null) { if (auroraRoot != null) auroraRoot.SetActive(false); if (fireflyRoot != null) fireflyRoot.SetActive(false); if (emberRoot != null) emberRoot.SetActive(false); return; }
