@@ -49,6 +49,8 @@ namespace AtmosphericOverhaul
         private static bool cachedIsDesert, cachedIsSnow, cachedIsCompany;
         private static readonly List<Light> ShipSpotLights = new List<Light>();
         private static readonly Dictionary<Fog, float> OrigFogValues = new Dictionary<Fog, float>();
+        private static readonly Dictionary<Material, float> OrigSmoothness = new Dictionary<Material, float>();
+        private static readonly Dictionary<SpawnableEnemyWithRarity, int> OrigRarities = new Dictionary<SpawnableEnemyWithRarity, int>();
         private static float origIndoorMeanFreePath = -1f;
         private static float origDirIntensity = 1f, nextScanTick = 0f;
         private static Color origDirColor = Color.white;
@@ -77,6 +79,9 @@ namespace AtmosphericOverhaul
                 if (kvp.Key != null) kvp.Key.meanFreePath.value = kvp.Value;
             }
             OrigFogValues.Clear();
+            // Wet smoothness is put back the same way, so a dry level sees the material's own value.
+            foreach (var kvp in OrigSmoothness) { if (kvp.Key != null) kvp.Key.SetFloat("_Smoothness", kvp.Value); }
+            OrigSmoothness.Clear();
 
             // -1 means nothing was captured. Otherwise the captured value is restored before the
             // next scan re-captures it.
@@ -262,6 +267,10 @@ namespace AtmosphericOverhaul
             // This refreshes the phase before the check, so isFullMoon reflects the current save
             // and day count.
             UpdateLunarCycleForSave();
+            // The level asset is shared across landings, so rarities raised by an earlier landing
+            // are restored first and each full moon boosts the level's own values once.
+            foreach (var kvp in OrigRarities) kvp.Key.rarity = kvp.Value;
+            OrigRarities.Clear();
             if (!isFullMoon || newLevel?.Enemies == null) return;
             foreach (var spawn in newLevel.Enemies)
             {
@@ -269,7 +278,10 @@ namespace AtmosphericOverhaul
                 {
                     string n = spawn.enemyType.enemyName.ToLower();
                     if (n.Contains("girl") || n.Contains("dress") || n.Contains("flowerman") || n.Contains("bracken"))
+                    {
+                        OrigRarities.TryAdd(spawn, spawn.rarity);
                         spawn.rarity = Mathf.Max(spawn.rarity + 28, Mathf.RoundToInt(spawn.rarity * 1.85f));
+                    }
                 }
             }
         }
@@ -400,7 +412,7 @@ namespace AtmosphericOverhaul
                         var m = rend.sharedMaterials[j];
                         if (m != null && scannedMatIds.Add(m.GetInstanceID()) && m.HasProperty("_Smoothness") && !m.name.ToLower().Contains("sky") && !m.name.ToLower().Contains("fog"))
                         {
-                            float sm = m.GetFloat("_Smoothness");
+                            float sm = m.GetFloat("_Smoothness"); OrigSmoothness.TryAdd(m, sm);
                             // Only materials below 0.72 change. Example: 0.3 becomes 0.54, 0.1 is
                             // clamped up to 0.46, and 0.6 is clamped down from 0.84 to 0.76.
                             if (sm < 0.72f) m.SetFloat("_Smoothness", Mathf.Clamp(sm + 0.24f, 0.46f, 0.76f));

@@ -107,14 +107,16 @@ namespace AtmosphericOverhaul.Tests
         [Fact]
         public void FullMoonMonsters_RiseOnlyOnAFullMoon()
         {
-            foreach (bool full in new[] { true, false })
-            {
-                var r = Game.Start(fullMoon: full);
-                r.level.Enemies.AddRange(new[] { Spawn("Flowerman", 20), Spawn("Girl", 40), Spawn("Centipede", 30) });
-                r.roundManager.LoadNewLevel(1, r.level);
-                // max(20 + 28, round(20 × 1.85)) = 48 and max(40 + 28, round(40 × 1.85)) = 74.
-                Assert.Equal(full ? new[] { 48, 74, 30 } : new[] { 20, 40, 30 }, r.level.Enemies.Select(e => e.rarity));
-            }
+            var r = Game.Start(fullMoon: true);
+            r.level.Enemies.AddRange(new[] { Spawn("Flowerman", 20), Spawn("Girl", 40), Spawn("Centipede", 30) });
+            // Landing twice on the full moon boosts the level's own rarities once:
+            // max(20 + 28, round(20 × 1.85)) = 48 and max(40 + 28, round(40 × 1.85)) = 74.
+            r.roundManager.LoadNewLevel(1, r.level); r.roundManager.LoadNewLevel(1, r.level);
+            Assert.Equal(new[] { 48, 74, 30 }, r.level.Enemies.Select(e => e.rarity));
+            // The next day the moon is no longer full and the level has its own rarities back.
+            r.startOfRound.gameStats.daysSpent++;
+            r.roundManager.LoadNewLevel(1, r.level);
+            Assert.Equal(new[] { 20, 40, 30 }, r.level.Enemies.Select(e => e.rarity));
         }
 
         [Fact]
