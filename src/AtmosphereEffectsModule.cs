@@ -64,6 +64,8 @@ namespace AtmosphericOverhaul
         [HarmonyPatch(typeof(RoundManager), "FinishGeneratingNewLevelClientRpc")]
         private static void OnSceneChanged()
         {
+            // The far clip raised for the aurora is put back before it is read again.
+            if (origFarClip > 0f && GameNetworkManager.Instance?.localPlayerController?.gameplayCamera != null) GameNetworkManager.Instance.localPlayerController.gameplayCamera.farClipPlane = origFarClip;
             // Clearing these forces the moon to be reclassified, the aurora anchor to be re-placed
             // and the far clip to be read again on the next frame.
             levelInitialized = false; auroraAnchorSet = false; origFarClip = -1f; MainEntrancePoints.Clear();
@@ -316,7 +318,7 @@ namespace AtmosphericOverhaul
             // is classified again.
             if (levelInitialized || StartOfRound.Instance?.currentLevel == null) return;
             levelInitialized = true; string pName = (StartOfRound.Instance.currentLevel.PlanetName + " " + StartOfRound.Instance.currentLevel.sceneName).ToLower();
-            if (pName.Contains("gordion") || pName.Contains("company")) { isSnowMoon = false; isForestMoon = false; isDesertMoon = false; isEntranceRestrictedMoon = false; return; }
+            if (pName.Contains("gordion") || pName.Contains("company")) { isSnowMoon = false; isForestMoon = false; isDesertMoon = false; isEntranceRestrictedMoon = false; isKanieMoon = false; isAuroraTonight = false; isFirefliesTonight = false; return; }
             isSnowMoon = pName.Contains("dine") || pName.Contains("rend") || pName.Contains("titan") || pName.Contains("snow") || pName.Contains("winter") || pName.Contains("frost") || pName.Contains("glacier") || pName.Contains("tundra") || pName.Contains("arctic") || pName.Contains("blizzard") || pName.Contains("polar") || pName.Contains("frozen");
             // Snow takes precedence, then forest. Anything left that is not water counts as
             // desert.
@@ -426,9 +428,9 @@ namespace AtmosphericOverhaul
                     {
                         FloatingMote3D d = DesertDust[i]; bool active = i < aDC; if (d.tr.gameObject.activeSelf != active) d.tr.gameObject.SetActive(active);
                         if (!active) continue;
-                        if (!d.hasSpawned) { d.homePos = PickSpotAheadOfPlayer(camPos, flatFwd, 6.5f, 22f, isEntranceRestrictedMoon); d.tr.position = d.homePos; d.hasSpawned = true; }
+                        if (!d.hasSpawned) { d.homePos = PickSpotAheadOfPlayer(camPos, flatFwd, 6.5f, 22f, isEntranceRestrictedMoon); if (d.homePos == Vector3.zero) d.homePos = camPos + flatFwd * 10f + Vector3.up * 1.8f; d.tr.position = d.homePos; d.hasSpawned = true; }
                         d.lifeTimer += deltaT;
-                        if (d.lifeTimer >= d.lifeDuration) { d.lifeTimer = 0f; d.lifeDuration = Random.Range(10f, 16.5f); d.homePos = PickSpotAheadOfPlayer(camPos, flatFwd, 6.5f, 22f, isEntranceRestrictedMoon); d.tr.position = d.homePos; d.mat.SetColor("_UnlitColor", Color.black); }
+                        if (d.lifeTimer >= d.lifeDuration) { d.lifeTimer = 0f; d.lifeDuration = Random.Range(10f, 16.5f); d.homePos = PickSpotAheadOfPlayer(camPos, flatFwd, 6.5f, 22f, isEntranceRestrictedMoon); if (d.homePos == Vector3.zero) d.homePos = camPos + flatFwd * 10f + Vector3.up * 1.8f; d.tr.position = d.homePos; d.mat.SetColor("_UnlitColor", Color.black); }
                         else { float lN = d.lifeTimer / d.lifeDuration, lC = lN < 0.12f ? lN / 0.12f : Mathf.Cos((lN - 0.12f) / 0.88f * (Mathf.PI / 2f)); float fl = 0.65f + 0.35f * Mathf.Sin(timeNow * 1.4f + d.phase), v = lC * fl * dMul; d.tr.position = d.homePos + new Vector3(Mathf.Sin(timeNow * d.speed + d.phase) * 1.6f, Mathf.Sin(timeNow * d.speed * 1.25f + d.phase * 0.8f) * 0.45f, Mathf.Cos(timeNow * d.speed * 0.9f + d.phase) * 1.6f); d.tr.localScale = Vector3.one * (d.baseScale * Mathf.Clamp01(v * 1.15f)); d.mat.SetColor("_UnlitColor", Color.Lerp(new Color(2.4f, 0.95f, 0.28f, 1.0f), new Color(3.2f, 1.45f, 0.42f, 1.0f), fl) * (v * 1.65f)); }
                     }
                 }
