@@ -18,7 +18,7 @@ namespace AtmosphericOverhaul
 
         private static GameObject auroraRoot;
         private static GameObject fireflyRoot;
-        private static GameObject emberRoot;
+        private static GameObject dustRoot;
         private static GameObject explosionPoolRoot;
 
         private static Vector3 auroraWorldAnchor;
@@ -71,7 +71,7 @@ namespace AtmosphericOverhaul
             levelInitialized = false; auroraAnchorSet = false; origFarClip = -1f; MainEntrancePoints.Clear();
             if (auroraRoot != null) auroraRoot.SetActive(false);
             if (fireflyRoot != null) fireflyRoot.SetActive(false);
-            if (emberRoot != null) emberRoot.SetActive(false);
+            if (dustRoot != null) dustRoot.SetActive(false);
             // Motes are marked unspawned so they are re-placed near the player in the new level
             // instead of at old positions.
             for (int i = 0; i < Fireflies.Count; i++) { Fireflies[i].hasSpawned = false; Fireflies[i].lifeTimer = 0f; }
@@ -180,18 +180,18 @@ namespace AtmosphericOverhaul
                 fireflyRoot.SetActive(false);
             }
 
-            if (emberRoot == null)
+            if (dustRoot == null)
             {
-                emberRoot = new GameObject("Bradano_DesertDust"); Object.DontDestroyOnLoad(emberRoot); DesertDust.Clear();
+                dustRoot = new GameObject("Bradano_DesertDust"); Object.DontDestroyOnLoad(dustRoot); DesertDust.Clear();
                 for (int i = 0; i < 75; i++)
                 {
-                    GameObject gObj = GameObject.CreatePrimitive(PrimitiveType.Sphere); gObj.name = "DesertDust3D_" + i; Object.Destroy(gObj.GetComponent<Collider>()); gObj.transform.SetParent(emberRoot.transform, false);
+                    GameObject gObj = GameObject.CreatePrimitive(PrimitiveType.Sphere); gObj.name = "DesertDust3D_" + i; Object.Destroy(gObj.GetComponent<Collider>()); gObj.transform.SetParent(dustRoot.transform, false);
                     float scale = Random.Range(0.044f, 0.068f); gObj.transform.localScale = Vector3.one * scale;
                     Material mat = new Material(Shader.Find("HDRP/Unlit")); mat.SetColor("_UnlitColor", Color.black); HDMaterial.ValidateMaterial(mat); MeshRenderer mr = gObj.GetComponent<MeshRenderer>(); mr.sharedMaterial = mat; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; mr.receiveShadows = false;
                     // Dust start times are staggered the same way, across 75 slots.
                     float life = Random.Range(10f, 16.5f); DesertDust.Add(new FloatingMote3D { tr = gObj.transform, mat = mat, glowLight = null, homePos = Vector3.zero, phase = Random.Range(0f, 6.283f), speed = Random.Range(0.35f, 0.68f), baseScale = scale, lifeDuration = life, lifeTimer = (i / 75f) * life, hasSpawned = false });
                 }
-                emberRoot.SetActive(false);
+                dustRoot.SetActive(false);
             }
         }
 
@@ -210,9 +210,9 @@ namespace AtmosphericOverhaul
             }
         }
 
-        private static bool IsRobotRocketExplosion(Vector3 pos, GameObject ov)
+        private static bool IsRobotRocketExplosion(Vector3 pos, GameObject overridePrefab)
         {
-            if (ov != null) { string name = ov.name.ToLower(); if (name.Contains("missile") || name.Contains("rocket") || name.Contains("radmech") || name.Contains("mech")) return true; }
+            if (overridePrefab != null) { string name = overridePrefab.name.ToLower(); if (name.Contains("missile") || name.Contains("rocket") || name.Contains("radmech") || name.Contains("mech")) return true; }
             if (RoundManager.Instance?.SpawnedEnemies != null)
                 for (int i = 0; i < RoundManager.Instance.SpawnedEnemies.Count; i++) { EnemyAI e = RoundManager.Instance.SpawnedEnemies[i]; if (e != null && !e.isEnemyDead && e is RadMechAI) if ((e.transform.position - pos).sqrMagnitude < 1600f) return true; }
             return false;
@@ -231,7 +231,7 @@ namespace AtmosphericOverhaul
             if (rocket && GameNetworkManager.Instance?.localPlayerController != null && ((GameNetworkManager.Instance.localPlayerController.transform.position - p).sqrMagnitude > 1600f)) return;
             EnsureExplosionPoolCreated();
             int count = (time - lastExplosionSpawnTime < 0.45f) ? 52 : 84;
-            int climbMask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
+            int collisionMask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
             Vector3 groundRaycastOrigin = p + Vector3.up * 0.25f; lastExplosionSpawnTime = time; lastExplosionPos = p;
             for (int i = 0; i < count; i++)
             {
@@ -245,7 +245,7 @@ namespace AtmosphericOverhaul
                 // This traces from just above the blast to the spawn point. If geometry lies in
                 // between, the particle is pinned 3 cm off that surface with zero velocity and
                 // marked stuck, so it does not start inside a wall.
-                Vector3 ray = part.pos - groundRaycastOrigin; float rDist = ray.magnitude; if (rDist > 0.02f && Physics.Raycast(groundRaycastOrigin, ray / rDist, out RaycastHit hit, rDist + 0.05f, climbMask, QueryTriggerInteraction.Ignore)) { part.pos = hit.point + hit.normal * 0.03f; part.stuckInWall = true; part.vel = Vector3.zero; }
+                Vector3 ray = part.pos - groundRaycastOrigin; float rDist = ray.magnitude; if (rDist > 0.02f && Physics.Raycast(groundRaycastOrigin, ray / rDist, out RaycastHit hit, rDist + 0.05f, collisionMask, QueryTriggerInteraction.Ignore)) { part.pos = hit.point + hit.normal * 0.03f; part.stuckInWall = true; part.vel = Vector3.zero; }
                 part.tr.position = part.pos; part.tr.localScale = Vector3.one * part.baseScale; part.mat.SetColor("_UnlitColor", new Color(1f, 0.5f, 0.1f, 0f));
                 // The count only rises when the slot was idle. Reusing a live slot therefore never
                 // counts the same particle twice.
@@ -259,14 +259,14 @@ namespace AtmosphericOverhaul
                 // Normalizing a near-zero vector yields zero, so right is used instead.
                 Vector2 dD = Random.insideUnitCircle.normalized; if (dD.sqrMagnitude < 0.01f) dD = Vector2.right;
                 float s = Random.Range(0.7f, 1.3f); part.pos = p + new Vector3(dD.x * 0.35f, Random.Range(0.12f, 0.45f), dD.y * 0.35f); part.vel = new Vector3(dD.x * s, Random.Range(0.15f, 0.75f), dD.y * s); part.maxAge = Random.Range(8.5f, 13f); part.baseScale = Random.Range(0.02f, 0.036f);
-                Vector3 ray = part.pos - groundRaycastOrigin; float rDist = ray.magnitude; if (rDist > 0.02f && Physics.Raycast(groundRaycastOrigin, ray / rDist, out RaycastHit hit, rDist + 0.05f, climbMask, QueryTriggerInteraction.Ignore)) { part.pos = hit.point + hit.normal * 0.03f; part.stuckInWall = true; part.vel = Vector3.zero; }
+                Vector3 ray = part.pos - groundRaycastOrigin; float rDist = ray.magnitude; if (rDist > 0.02f && Physics.Raycast(groundRaycastOrigin, ray / rDist, out RaycastHit hit, rDist + 0.05f, collisionMask, QueryTriggerInteraction.Ignore)) { part.pos = hit.point + hit.normal * 0.03f; part.stuckInWall = true; part.vel = Vector3.zero; }
                 part.tr.position = part.pos; part.tr.localScale = Vector3.one * part.baseScale; part.mat.SetColor("_UnlitColor", new Color(1f, 0.5f, 0.1f, 0f));
                 if (!part.active) activeExplosionCount++; part.active = true; part.tr.gameObject.SetActive(true);
             }
         }
 
         [HarmonyPatch(typeof(Landmine), "SpawnExplosion"), HarmonyPostfix]
-        private static void OnExpPost(Vector3 explosionPosition, float killRange = 5f, float damageRange = 6f, int nonLethalDamage = 50, GameObject overridePrefab = null)
+        private static void OnSpawnExplosion(Vector3 explosionPosition, float killRange = 5f, float damageRange = 6f, int nonLethalDamage = 50, GameObject overridePrefab = null)
         {
             // Explosions with almost no kill range, damage range or damage produce no embers.
             if (killRange <= 0.1f && damageRange <= 0.5f && nonLethalDamage <= 0) return;
@@ -275,7 +275,7 @@ namespace AtmosphericOverhaul
         }
 
         [HarmonyPatch(typeof(Landmine), "Detonate"), HarmonyPostfix]
-        private static void OnDetPost(Landmine __instance) { if (__instance != null) SpawnExplosionEmbersAt(__instance.transform.position, false); }
+        private static void OnDetonate(Landmine __instance) { if (__instance != null) SpawnExplosionEmbersAt(__instance.transform.position, false); }
 
         private static Vector3 PickSpotAheadOfPlayer(Vector3 camPos, Vector3 flatFwd, float minDist, float maxDist, bool checkEntrance)
         {
@@ -299,15 +299,15 @@ namespace AtmosphericOverhaul
                     for (int i = 0; i < MainEntrancePoints.Count; i++) { if ((MainEntrancePoints[i] - candidate).sqrMagnitude < (isKanieMoon ? 1764f : 324f)) { conflicts = true; break; } }
                     if (conflicts) continue;
                 }
-                int climbMask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
-                if (isKanieMoon && Physics.Raycast(candidate + Vector3.up * 2f, Vector3.down, out RaycastHit g, 12f, climbMask, QueryTriggerInteraction.Ignore))
+                int collisionMask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
+                if (isKanieMoon && Physics.Raycast(candidate + Vector3.up * 2f, Vector3.down, out RaycastHit g, 12f, collisionMask, QueryTriggerInteraction.Ignore))
                 {
                     string hit = (g.collider.gameObject.name + " " + (g.collider.sharedMaterial != null ? g.collider.sharedMaterial.name : "")).ToLower();
                     if (hit.Contains("concrete") || hit.Contains("asphalt") || hit.Contains("metal") || hit.Contains("building") || hit.Contains("warehouse") || hit.Contains("road") || hit.Contains("cement") || hit.Contains("rail") || hit.Contains("track") || hit.Contains("container") || hit.Contains("hangar") || hit.Contains("floor")) continue;
                 }
                 // A candidate is accepted only if nothing lies within 28 m straight above it,
                 // which keeps motes under open sky.
-                if (!Physics.Raycast(candidate, Vector3.up, 28f, climbMask, QueryTriggerInteraction.Ignore)) return candidate;
+                if (!Physics.Raycast(candidate, Vector3.up, 28f, collisionMask, QueryTriggerInteraction.Ignore)) return candidate;
             }
             return Vector3.zero;
         }
@@ -343,7 +343,7 @@ namespace AtmosphericOverhaul
             if (!__instance.IsOwner || __instance != GameNetworkManager.Instance?.localPlayerController) return;
             Scene activeScene = SceneManager.GetActiveScene(); string sName = activeScene.name;
             // On menu scenes, or with no camera, all effect roots are hidden.
-            if (StartOfRound.Instance == null || sName.Contains("Init") || sName.Contains("MainMenu") || __instance.gameplayCamera == null) { if (auroraRoot != null) auroraRoot.SetActive(false); if (fireflyRoot != null) fireflyRoot.SetActive(false); if (emberRoot != null) emberRoot.SetActive(false); return; }
+            if (StartOfRound.Instance == null || sName.Contains("Init") || sName.Contains("MainMenu") || __instance.gameplayCamera == null) { if (auroraRoot != null) auroraRoot.SetActive(false); if (fireflyRoot != null) fireflyRoot.SetActive(false); if (dustRoot != null) dustRoot.SetActive(false); return; }
 
             DetectPlanetType(); EnsureAuroraCreated(); EnsureFirefliesAndDesertDustCreated(); EnsureExplosionPoolCreated();
             Camera cam = __instance.gameplayCamera; Vector3 camPos = cam.transform.position;
@@ -361,14 +361,14 @@ namespace AtmosphericOverhaul
             LevelWeatherType currentWeather = TimeOfDay.Instance != null ? TimeOfDay.Instance.currentLevelWeather : LevelWeatherType.None;
             // When TimeOfDay reports None, the level's own weather is used.
             if (currentWeather == LevelWeatherType.None && StartOfRound.Instance.currentLevel != null) currentWeather = StartOfRound.Instance.currentLevel.currentWeather;
-            bool indoor = currentWeather == LevelWeatherType.Eclipsed;
+            bool eclipsed = currentWeather == LevelWeatherType.Eclipsed;
 
             // The anchor is set once per level, at the ship elevator if there is one, otherwise at
             // the camera.
             if (!auroraAnchorSet) { auroraWorldAnchor = StartOfRound.Instance.elevatorTransform != null ? StartOfRound.Instance.elevatorTransform.position : camPos; auroraAnchorSet = true; }
             // The aurora fades in between normalized time 0.54 and 0.70. For example, 0.62 gives
             // 0.5.
-            float auroraVis = (isAuroraTonight && !indoor && !__instance.isInsideFactory && normTOD > 0.54f) ? Mathf.Clamp01((normTOD - 0.54f) / 0.16f) : 0f;
+            float auroraVis = (isAuroraTonight && !eclipsed && !__instance.isInsideFactory && normTOD > 0.54f) ? Mathf.Clamp01((normTOD - 0.54f) / 0.16f) : 0f;
 
             if (auroraRoot != null)
             {
@@ -415,15 +415,15 @@ namespace AtmosphericOverhaul
             // eveF stays 1 until time 0.52, then falls to 0 at 0.66.
             float eveF = normTOD > 0.52f ? 1f - Mathf.Clamp01((normTOD - 0.52f) / 0.14f) : 1f;
             bool showD = isDesertMoon && currentWeather != LevelWeatherType.Rainy && currentWeather != LevelWeatherType.Stormy && currentWeather != LevelWeatherType.Foggy && currentWeather != LevelWeatherType.Flooded && !__instance.isInsideFactory && !__instance.isPlayerDead && !StartOfRound.Instance.inShipPhase && eveF > 0.005f;
-            if (emberRoot != null)
+            if (dustRoot != null)
             {
-                emberRoot.SetActive(showD);
+                dustRoot.SetActive(showD);
                 if (showD)
                 {
-                    bool isEx = !indoor && (StartOfRound.Instance.currentLevel.PlanetName.ToLower().Contains("experimentation") || StartOfRound.Instance.currentLevel.PlanetName.ToLower().Contains("artifice"));
+                    bool isEx = !eclipsed && (StartOfRound.Instance.currentLevel.PlanetName.ToLower().Contains("experimentation") || StartOfRound.Instance.currentLevel.PlanetName.ToLower().Contains("artifice"));
                     // 75 dust motes are used when eclipsed, 24 on Experimentation or Artifice, 42
                     // elsewhere. Slots at or above the limit are switched off.
-                    int aDC = indoor ? 75 : (isEx ? 24 : 42); float dMul = (indoor ? 1.35f : 1f) * eveF;
+                    int aDC = eclipsed ? 75 : (isEx ? 24 : 42); float dMul = (eclipsed ? 1.35f : 1f) * eveF;
                     for (int i = 0; i < DesertDust.Count; i++)
                     {
                         FloatingMote3D d = DesertDust[i]; bool active = i < aDC; if (d.tr.gameObject.activeSelf != active) d.tr.gameObject.SetActive(active);
@@ -436,7 +436,7 @@ namespace AtmosphericOverhaul
                 }
             }
 
-            int climbMask = StartOfRound.Instance.collidersAndRoomMaskAndDefault; RaycastHit rH = new RaycastHit(), gH = new RaycastHit();
+            int collisionMask = StartOfRound.Instance.collidersAndRoomMaskAndDefault; RaycastHit rH = new RaycastHit(), gH = new RaycastHit();
 
             if (activeExplosionCount > 0)
             {
@@ -461,7 +461,7 @@ namespace AtmosphericOverhaul
                         // Landing is only tested after 0.45 s and while moving down, so fresh ash
                         // is not caught on the floor it rose from. A ceiling hit (normal.y < −0.2)
                         // sends it down at 1.1–1.8 m/s.
-                        if (!p.landed) { if (p.hitCeilingOrWall) p.vel.y = Mathf.Lerp(p.vel.y, -0.14f, deltaT * 2.4f); else { p.vel += Vector3.down * 1.85f * deltaT; if (p.vel.y < -0.68f) p.vel.y = Mathf.Lerp(p.vel.y, -0.68f, deltaT * 6f); } p.vel.x *= Mathf.Clamp01(1f - deltaT * 2.4f); p.vel.z *= Mathf.Clamp01(1f - deltaT * 2.4f); Vector3 nextP = p.pos + (p.vel + new Vector3(Mathf.Sin(timeNow * 2.1f + p.phase) * 0.28f, 0f, Mathf.Cos(timeNow * 1.8f + p.phase) * 0.28f)) * deltaT; if (p.age > 0.45f && p.vel.y < 0f && Physics.Raycast(p.pos, Vector3.down, out rH, Mathf.Abs(p.vel.y * deltaT) + 0.08f, climbMask, QueryTriggerInteraction.Ignore)) { p.pos = rH.point + Vector3.up * 0.018f; p.landed = true; } else { Vector3 fS = nextP - p.pos; float fD = fS.magnitude; if (fD > 0.001f && Physics.Raycast(p.pos, fS / fD, out rH, fD + 0.03f, climbMask, QueryTriggerInteraction.Ignore)) { p.pos = rH.point + rH.normal * 0.03f; p.hitCeilingOrWall = true; p.vel = Vector3.Reflect(p.vel, rH.normal) * 0.45f; if (rH.normal.y < -0.2f) p.vel.y = Random.Range(-1.8f, -1.1f); } else p.pos = nextP; } }
+                        if (!p.landed) { if (p.hitCeilingOrWall) p.vel.y = Mathf.Lerp(p.vel.y, -0.14f, deltaT * 2.4f); else { p.vel += Vector3.down * 1.85f * deltaT; if (p.vel.y < -0.68f) p.vel.y = Mathf.Lerp(p.vel.y, -0.68f, deltaT * 6f); } p.vel.x *= Mathf.Clamp01(1f - deltaT * 2.4f); p.vel.z *= Mathf.Clamp01(1f - deltaT * 2.4f); Vector3 nextP = p.pos + (p.vel + new Vector3(Mathf.Sin(timeNow * 2.1f + p.phase) * 0.28f, 0f, Mathf.Cos(timeNow * 1.8f + p.phase) * 0.28f)) * deltaT; if (p.age > 0.45f && p.vel.y < 0f && Physics.Raycast(p.pos, Vector3.down, out rH, Mathf.Abs(p.vel.y * deltaT) + 0.08f, collisionMask, QueryTriggerInteraction.Ignore)) { p.pos = rH.point + Vector3.up * 0.018f; p.landed = true; } else { Vector3 fS = nextP - p.pos; float fD = fS.magnitude; if (fD > 0.001f && Physics.Raycast(p.pos, fS / fD, out rH, fD + 0.03f, collisionMask, QueryTriggerInteraction.Ignore)) { p.pos = rH.point + rH.normal * 0.03f; p.hitCeilingOrWall = true; p.vel = Vector3.Reflect(p.vel, rH.normal) * 0.45f; if (rH.normal.y < -0.2f) p.vel.y = Random.Range(-1.8f, -1.1f); } else p.pos = nextP; } }
                         // Every third slot is dark soot. The rest fade from orange to brown as
                         // pulse falls, and pulse reaches 0 once age01 passes 1/1.35 ≈ 0.74.
                         float pulse = Mathf.Clamp01(1f - age01 * 1.35f) * (0.7f + 0.3f * Mathf.Sin(timeNow * 3.5f + p.phase)); Color c = (i % 3 == 0) ? new Color(0.025f, 0.025f, 0.025f, fade) : Color.Lerp(new Color(0.16f, 0.13f, 0.11f, fade), new Color(2.8f, 0.65f, 0.1f, fade), pulse); c.a = fade; p.mat.SetColor("_UnlitColor", c); p.tr.position = p.pos; p.tr.localScale = Vector3.one * p.baseScale * (0.5f + fade * 0.5f);
@@ -476,7 +476,7 @@ namespace AtmosphericOverhaul
                         Vector3 fP = p.stuckInWall ? p.pos : p.pos + new Vector3(Mathf.Sin(timeNow * 0.65f + p.phase) * 0.25f, Mathf.Sin(timeNow * 0.75f + p.phase * 1.3f) * 0.28f - (p.isScatterWave ? 0f : p.age * 0.055f), Mathf.Cos(timeNow * 0.6f + p.phase) * 0.25f);
                         // A short downward probe keeps the drawn position at least 4 cm above the
                         // floor.
-                        if (Physics.Raycast(p.pos + Vector3.up * 0.2f, Vector3.down, out gH, 0.35f, climbMask, QueryTriggerInteraction.Ignore) && fP.y < gH.point.y + 0.04f) fP.y = gH.point.y + 0.04f;
+                        if (Physics.Raycast(p.pos + Vector3.up * 0.2f, Vector3.down, out gH, 0.35f, collisionMask, QueryTriggerInteraction.Ignore) && fP.y < gH.point.y + 0.04f) fP.y = gH.point.y + 0.04f;
                         p.tr.position = fP;
                         float pulse = Mathf.Clamp01(1f - age01 * 1.25f) * (0.75f + 0.25f * Mathf.Sin(timeNow * 4.2f + p.phase)); Color c = (i % 3 == 0) ? new Color(0.03f, 0.03f, 0.03f, fade) : Color.Lerp(new Color(0.38f, 0.32f, 0.28f, fade), new Color(3.2f, 1.15f, 0.22f, fade), pulse); c.a = fade; p.mat.SetColor("_UnlitColor", c); p.tr.localScale = Vector3.one * p.baseScale * (0.45f + fade * 0.55f);
                     }
