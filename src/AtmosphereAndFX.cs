@@ -251,12 +251,12 @@ namespace AtmosphericOverhaul
             // The day count then walks the 10-step cycle from a per-save, per-planet offset, so a
             // full moon (index 5) comes once every 10 days. Example: a seed sum ending in 7 on day
             // 4 gives (7 + 4) % 10 = 1, which is phase 1.
-            int popIdx = currentMoonPhaseIndex = cyc[(((saveSeed + planetSeed) & 0x7FFFFFFF) % cyc.Length + Mathf.Max(0, daysSpent)) % cyc.Length];
-            isFullMoon = (popIdx == 5);
+            int phaseIdx = currentMoonPhaseIndex = cyc[(((saveSeed + planetSeed) & 0x7FFFFFFF) % cyc.Length + Mathf.Max(0, daysSpent)) % cyc.Length];
+            isFullMoon = (phaseIdx == 5);
             if (moonPhaseTextures != null && moonPhaseTextures.Count == 6 && nightMoonMat != null)
             {
-                if (moonPhaseTextures[popIdx] == null) moonPhaseTextures[popIdx] = BuildMoonPhaseTexture(popIdx);
-                nightMoonMat.SetTexture("_UnlitColorMap", moonPhaseTextures[popIdx]);
+                if (moonPhaseTextures[phaseIdx] == null) moonPhaseTextures[phaseIdx] = BuildMoonPhaseTexture(phaseIdx);
+                nightMoonMat.SetTexture("_UnlitColorMap", moonPhaseTextures[phaseIdx]);
             }
         }
 
@@ -331,9 +331,9 @@ namespace AtmosphericOverhaul
         private static void OnFlashlightSwitch(FlashlightItem __instance)
         {
             if (__instance == null) return;
-            Color cool = new Color(1.0f, 0.94f, 0.84f, 1f);
-            if (__instance.flashlightBulb != null) __instance.flashlightBulb.color = cool;
-            if (__instance.flashlightBulbGlow != null) __instance.flashlightBulbGlow.color = cool;
+            Color bulbColor = new Color(1.0f, 0.94f, 0.84f, 1f);
+            if (__instance.flashlightBulb != null) __instance.flashlightBulb.color = bulbColor;
+            if (__instance.flashlightBulbGlow != null) __instance.flashlightBulbGlow.color = bulbColor;
         }
 
         private static bool IsWetWeather()
@@ -469,10 +469,10 @@ namespace AtmosphericOverhaul
             if (!__instance.IsOwner || __instance != GameNetworkManager.Instance?.localPlayerController) return;
             SetupOnce();
             string sceneName = SceneManager.GetActiveScene().name;
-            bool onProp = StartOfRound.Instance != null && !sceneName.Contains("Init") && !sceneName.Contains("MainMenu");
-            vol.weight = onProp ? 1f : 0f;
+            bool inGameplay = StartOfRound.Instance != null && !sceneName.Contains("Init") && !sceneName.Contains("MainMenu");
+            vol.weight = inGameplay ? 1f : 0f;
             // Outside gameplay scenes all billboards are hidden and the scan is skipped.
-            if (!onProp) { sunHalo.SetActive(false); sunStreak.SetActive(false); spotStreak.SetActive(false); if (nightMoon != null) nightMoon.SetActive(false); return; }
+            if (!inGameplay) { sunHalo.SetActive(false); sunStreak.SetActive(false); spotStreak.SetActive(false); if (nightMoon != null) nightMoon.SetActive(false); return; }
             if (!sceneScanned && Time.time >= nextScanTick) ScanSceneOnce();
 
             // The sun direction is recorded once each morning so the moon can later rise along the
@@ -502,9 +502,9 @@ namespace AtmosphericOverhaul
             // This sine bump runs from 0.43 to 0.65 and peaks at 1 at 0.54.
             float goldenHour = tNorm > 0.43f && tNorm < 0.65f ? Mathf.Sin(Mathf.Clamp01((tNorm - 0.43f) / 0.22f) * Mathf.PI) : 0f;
 
-            bool isSternCtx = (TimeOfDay.Instance != null && TimeOfDay.Instance.currentLevelWeather == LevelWeatherType.Eclipsed) ||
+            bool isEclipsed = (TimeOfDay.Instance != null && TimeOfDay.Instance.currentLevelWeather == LevelWeatherType.Eclipsed) ||
                               (StartOfRound.Instance.currentLevel != null && StartOfRound.Instance.currentLevel.currentWeather == LevelWeatherType.Eclipsed);
-            bool fullMoonCtx = isFullMoon && !isSternCtx;
+            bool fullMoonCtx = isFullMoon && !isEclipsed;
             float fullMoonDim = fullMoonCtx ? 1f : 0f;
 
             if (smoothFlash > 0.001f)
@@ -521,7 +521,7 @@ namespace AtmosphericOverhaul
             {
                 // When inactive, the bloom and exposure overrides keep their last values. The zero
                 // weight hides them.
-                bool active = onProp && effectiveFlash > 0.0001f;
+                bool active = inGameplay && effectiveFlash > 0.0001f;
                 flashVol.weight = active ? Mathf.Clamp01(effectiveFlash * 2.5f) : 0f;
                 if (active)
                 {
@@ -539,15 +539,15 @@ namespace AtmosphericOverhaul
             {
                 // Based on the captured intensity, so this never compounds. Example: a base of 10
                 // gives 12.4 by day and 0.28 at night, or 0.55 on a full moon.
-                mainDirLight.intensity = origDirIntensity * Mathf.Lerp(1.24f, Mathf.Lerp(28f / 1000f, 0.055f, fullMoonDim), nightDim);
+                mainDirLight.intensity = origDirIntensity * Mathf.Lerp(1.24f, Mathf.Lerp(0.028f, 0.055f, fullMoonDim), nightDim);
                 // During an eclipse the light keeps its captured colour.
-                if (isSternCtx) mainDirLight.color = origDirColor;
+                if (isEclipsed) mainDirLight.color = origDirColor;
                 else
                 {
                     string pName = StartOfRound.Instance?.currentLevel != null ? StartOfRound.Instance.currentLevel.PlanetName.ToLower() : "";
-                    bool isD = pName.Contains("experimentation") || pName.Contains("assurance") || pName.Contains("offense") || pName.Contains("artifice") || pName.Contains("embrion");
-                    bool isF = pName.Contains("rend") || pName.Contains("dine") || pName.Contains("titan");
-                    Color envTint = isD ? new Color(1.12f, 0.88f, 0.72f, 1f) : (isF ? new Color(0.82f, 0.96f, 1.16f, 1f) : Color.white);
+                    bool isDesert = pName.Contains("experimentation") || pName.Contains("assurance") || pName.Contains("offense") || pName.Contains("artifice") || pName.Contains("embrion");
+                    bool isSnow = pName.Contains("rend") || pName.Contains("dine") || pName.Contains("titan");
+                    Color envTint = isDesert ? new Color(1.12f, 0.88f, 0.72f, 1f) : (isSnow ? new Color(0.82f, 0.96f, 1.16f, 1f) : Color.white);
                     Color baseS = origDirColor * new Color(1.06f, 1.01f, 0.94f, 1f) * envTint;
                     Color warmG = new Color(1.0f, 0.72f, 0.42f, 1f);
                     Color moonL = Color.Lerp(new Color(0.62f, 0.78f, 1.0f, 1f), new Color(0.42f, 0.68f, 1.0f, 1f), fullMoonDim);
@@ -559,21 +559,19 @@ namespace AtmosphericOverhaul
 
             if (sunHaloMat != null)
             {
-                bool isD = cachedIsDesert, isF = cachedIsSnow;
-                Color dEmS = isD ? new Color(8.5f, 1.55f, 0.12f) : (isF ? new Color(2.3f, 4.1f, 6.8f) : new Color(5.8f, 4.6f, 2.3f));
-                Color dEmG = isD ? new Color(9.2f, 1.25f, 0.08f) : (isF ? new Color(2.8f, 3.8f, 6.2f) : new Color(6.4f, 3.5f, 1.2f));
-                Color dStS = isD ? new Color(4.5f, 0.85f, 0.08f) : (isF ? new Color(1.0f, 1.9f, 3.4f) : new Color(2.4f, 1.9f, 1.1f));
-                Color dStG = isD ? new Color(5.2f, 0.68f, 0.05f) : (isF ? new Color(1.3f, 1.7f, 3.0f) : new Color(3.2f, 1.7f, 0.7f));
+                Color haloDay = cachedIsDesert ? new Color(8.5f, 1.55f, 0.12f) : (cachedIsSnow ? new Color(2.3f, 4.1f, 6.8f) : new Color(5.8f, 4.6f, 2.3f));
+                Color haloGold = cachedIsDesert ? new Color(9.2f, 1.25f, 0.08f) : (cachedIsSnow ? new Color(2.8f, 3.8f, 6.2f) : new Color(6.4f, 3.5f, 1.2f));
+                Color streakDay = cachedIsDesert ? new Color(4.5f, 0.85f, 0.08f) : (cachedIsSnow ? new Color(1.0f, 1.9f, 3.4f) : new Color(2.4f, 1.9f, 1.1f));
+                Color streakGold = cachedIsDesert ? new Color(5.2f, 0.68f, 0.05f) : (cachedIsSnow ? new Color(1.3f, 1.7f, 3.0f) : new Color(3.2f, 1.7f, 0.7f));
                 float sunCvNorm = dayVisibility * dayVisibility;
-                sunHaloMat.SetColor("_UnlitColor", Color.Lerp(dEmS, dEmG, goldenHour) * sunCvNorm * (1f + smoothFlash * 4.5f));
-                sunStreakMat.SetColor("_UnlitColor", Color.Lerp(dStS, dStG, goldenHour) * sunCvNorm * (1f + smoothFlash * 4.8f));
+                sunHaloMat.SetColor("_UnlitColor", Color.Lerp(haloDay, haloGold, goldenHour) * sunCvNorm * (1f + smoothFlash * 4.5f));
+                sunStreakMat.SetColor("_UnlitColor", Color.Lerp(streakDay, streakGold, goldenHour) * sunCvNorm * (1f + smoothFlash * 4.8f));
             }
 
-            bool isC = cachedIsCompany;
-            bool skyShown = !isSternCtx && !isC && !__instance.isInsideFactory && dayVisibility > 0.005f && __instance.gameplayCamera != null && (skySun != null || mainDirLight != null);
+            bool skyShown = !isEclipsed && !cachedIsCompany && !__instance.isInsideFactory && dayVisibility > 0.005f && __instance.gameplayCamera != null && (skySun != null || mainDirLight != null);
             // The scene's own sun renderer is hidden except during an eclipse, when the halo is
             // not drawn.
-            if (skySun != null) skySun.enabled = isSternCtx;
+            if (skySun != null) skySun.enabled = isEclipsed;
             sunHalo.SetActive(skyShown);
             if (skyShown)
             {
@@ -610,7 +608,7 @@ namespace AtmosphericOverhaul
 
             float mArc = Mathf.Clamp01((tNorm - 0.56f) / 0.44f);
             float mCv = Mathf.Clamp01((tNorm - 0.56f) / 0.14f);
-            bool moonShown = !isSternCtx && !__instance.isInsideFactory && mCv > 0.01f && __instance.gameplayCamera != null;
+            bool moonShown = !isEclipsed && !__instance.isInsideFactory && mCv > 0.01f && __instance.gameplayCamera != null;
 
             if (nightMoon != null)
             {
@@ -781,10 +779,10 @@ namespace AtmosphericOverhaul
             }
 
             if (!EnemyEyeMats.TryGetValue(id, out var currentMats) || !EnemyEyeBaseColors.TryGetValue(id, out var currentColors)) return;
-            float cv = __instance.isEnemyDead ? 0f : 1f;
+            float aliveMul = __instance.isEnemyDead ? 0f : 1f;
             // This pulses between 80% and 100% of the base. The id offset desyncs enemies, and
             // dead enemies go dark.
-            float pulse = (isFlower ? 3.8f : 3.6f) * (0.9f + 0.1f * Mathf.Sin(Time.time * 2.6f + (id & 31))) * cv;
+            float pulse = (isFlower ? 3.8f : 3.6f) * (0.9f + 0.1f * Mathf.Sin(Time.time * 2.6f + (id & 31))) * aliveMul;
             // The two lists are filled together, so index i matches in both.
             for (int i = 0; i < currentMats.Count; i++)
                 if (currentMats[i] != null) currentMats[i].SetColor("_EmissiveColor", currentColors[i] * pulse);
